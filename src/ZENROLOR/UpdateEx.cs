@@ -142,7 +142,10 @@ namespace ZENROLOR
                 {
                     for (int nThreadTag = 0; nThreadTag < myprocess.Threads.Count; ++nThreadTag)
                     {
-                        myprocess.Threads[nThreadTag].Dispose();
+                        if (myprocess.Threads[nThreadTag] != null)
+                        {
+                            myprocess.Threads[nThreadTag].Dispose();
+                        }
                     }
                     myprocess.Kill();
                     m_bIsRun = true;
@@ -317,16 +320,14 @@ namespace ZENROLOR
             string[] sourceFiles = Directory.GetFiles(sourcePath);
             foreach (string file in sourceFiles)
             {
-                string[] filePath = file.Split('\\');
-                File.Copy(file, objPath + "\\" + filePath[filePath.Length - 1], true);
+                File.Copy(file, objPath + "\\" + Path.GetFileName(file), true);
             }
 
             //递归复制文件夹
             string[] sourceDirectories = Directory.GetDirectories(sourcePath);
             foreach (string directory in sourceDirectories)
             {
-                string[] DirPath = directory.Split('\\');
-                CopyFile(directory, objPath + "\\" + DirPath[DirPath.Length - 1]);
+                CopyFile(directory, objPath + "\\" + Path.GetFileName(directory));
             }
         }
 

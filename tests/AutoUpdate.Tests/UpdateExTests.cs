@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -122,6 +123,42 @@ namespace AutoUpdate.Tests
             Assert.Equal("b", File.ReadAllText(updateEx.m_strTempPath + "sub\\b.txt"));
             Assert.False(File.Exists(Path.Combine(m_strRoot, "evil.txt")));
             Assert.Equal(new Dictionary<int, string> { { 0, "100%" }, { 1, "100%" } }, seen);
+        }
+
+        [Fact]
+        public void InstallCopiesSubfoldersAndRemovesTempFolder()
+        {
+            UpdateEx updateEx = Check(null, -1);
+            updateEx.m_strTempPath = Path.Combine(m_strRoot, "_App_y_x_m_");
+            Directory.CreateDirectory(Path.Combine(updateEx.m_strTempPath, "sub"));
+            File.WriteAllText(Path.Combine(updateEx.m_strTempPath, "sub", "data.txt"), "new");
+
+            updateEx.CopyAllFiles();
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(m_strRoot, "app", "sub", "data.txt")));
+            Assert.False(Directory.Exists(updateEx.m_strTempPath));
+        }
+
+        [Fact]
+        public void CloseEndsRunningEntryPoint()
+        {
+            string name = "au" + Process.GetCurrentProcess().Id + ".exe";
+            string exe = Path.Combine(m_strRoot, name);
+            File.Copy("/bin/sleep", exe);
+            Process running = Process.Start(exe, "60");
+            try
+            {
+                UpdateEx updateEx = Check(List("http://127.0.0.1:" + FreePort() + "/").Replace("app.exe", name), -3);
+                updateEx.CheckMainProcess();
+                Assert.True(running.WaitForExit(10000));
+            }
+            finally
+            {
+                if (!running.HasExited)
+                {
+                    running.Kill();
+                }
+            }
         }
     }
 }
