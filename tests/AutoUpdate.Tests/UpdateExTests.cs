@@ -8,6 +8,8 @@ using System.Threading;
 using Xunit;
 using ZENROLOR;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AutoUpdate.Tests
 {
     public class UpdateExTests
