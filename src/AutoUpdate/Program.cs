@@ -36,6 +36,11 @@ namespace AutoUpdate
             });
             new Thread(updateEx.DownUpdateFile).Start();
             updateEx.m_AutuResetEvent.WaitOne();
+            if (updateEx.m_bDownFailed)
+            {
+                Console.WriteLine("Could not download the update files");
+                return;
+            }
 
             updateEx.CheckMainProcess();    //结束正在运行的主程序
             updateEx.CopyAllFiles();

@@ -24,6 +24,7 @@ namespace ZENROLOR
         public Hashtable m_htUpdateFile = new Hashtable();
         private bool m_bIsRun;
         public int m_nAvailableUpdate;
+        public bool m_bDownFailed;              //有文件未能下载完整
         private string m_strMainAppExe;         //如果启动程序未定义, 则默认用主程序
 
         public delegate void ShowProcess(int nIndex, string strPercent);
@@ -83,7 +84,9 @@ namespace ZENROLOR
 				//检查文件版本号是否变更
                 else if (nPos > -1)
                 {
-                    if (serverFileVer.CompareTo(alLocalArrayList[nPos + 1].ToString()) > 0)
+                    Version serverVer, localVer;
+                    string localFileVer = alLocalArrayList[nPos + 1].ToString();
+                    if (Version.TryParse(serverFileVer, out serverVer) && Version.TryParse(localFileVer, out localVer) ? serverVer > localVer : serverFileVer.CompareTo(localFileVer) > 0)
                     {
                         strFiles[0] = serverFileName;
                         strFiles[1] = serverFileVer;
@@ -102,12 +105,13 @@ namespace ZENROLOR
                 Directory.CreateDirectory(downpath);
             }
             string fullPath = downpath + "/UpdateList.xml";
+            File.Delete(fullPath);
             try
             {
                 //判断网络上是否有UpdateList.xml这个文件
                 WebRequest wrq = WebRequest.Create(m_strServerXmlFile);
                 WebResponse wrp = wrq.GetResponse();
-                if (wrp.ContentLength > 0)
+                if (wrp.ContentLength != 0)
                 {
                     try
                     {
@@ -119,6 +123,7 @@ namespace ZENROLOR
                         return;
                     }
                 }
+                wrp.Close();
             }
             catch
             {
@@ -216,14 +221,22 @@ namespace ZENROLOR
                 long size = 0;
 
                 //--获得文件长度
-                WebRequest wrq = WebRequest.Create(downurl);
-                WebResponse wrp = wrq.GetResponse();
-                size = wrp.ContentLength;
                 try
                 {
+                    WebRequest wrq = WebRequest.Create(downurl);
+                    WebResponse wrp = wrq.GetResponse();
+                    size = wrp.ContentLength;
                     Stream myst = wrp.GetResponseStream();
 
                     StreamReader readstr = new StreamReader(myst);
+                    if (size < 0)   //长度未知(chunked)时先读到内存
+                    {
+                        MemoryStream content = new MemoryStream();
+                        myst.CopyTo(content);
+                        size = content.Length;
+                        content.Position = 0;
+                        myst = content;
+                    }
                     byte[] mybyte = new byte[size];
 
                     int allsize = mybyte.Length;
@@ -247,19 +260,23 @@ namespace ZENROLOR
                             m_Process(j,  strPer);   //回调方法
                         }
                     }
+                    if (allsize > 0)    //连接提前断开
+                    {
+                        throw new EndOfStreamException();
+                    }
                     //-------------------------------------
                     string write_path = m_strTempPath + fileName;
                     CreateDirtory(write_path);
-                    FileStream streamWriter = new FileStream(write_path, FileMode.OpenOrCreate, FileAccess.Write);
+                    FileStream streamWriter = new FileStream(write_path, FileMode.Create, FileAccess.Write);
                     streamWriter.Write(mybyte, 0, mybyte.Length);
 
                     myst.Close();
                     readstr.Close();
                     streamWriter.Close();
                 }
-                catch (WebException we)
+                catch (Exception)
                 {
-                	we.ToString();
+                    m_bDownFailed = true;
                 }
             }
             m_AutuResetEvent.Set();

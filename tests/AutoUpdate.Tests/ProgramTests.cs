@@ -48,6 +48,22 @@ namespace AutoUpdate.Tests
         }
 
         [Fact]
+        public void KeepsProgramWhenDownloadFails()
+        {
+            string srv = NewFolder();
+            File.WriteAllText(Path.Combine(srv, "data.txt"), "new");
+            File.WriteAllText(Path.Combine(srv, "UpdateList.xml"), List("", "data.txt", "2", "missing.dll", "1"));
+            string app = NewFolder();
+            File.WriteAllText(Path.Combine(app, "data.txt"), "old");
+            File.WriteAllText(Path.Combine(app, "UpdateList.xml"), List(Serve(srv), "data.txt", "1"));
+
+            Process process = Run(app, NewFolder());
+
+            Assert.Contains("Could not download the update files", process.StandardOutput.ReadToEnd());
+            Assert.Equal("old", File.ReadAllText(Path.Combine(app, "data.txt")));
+        }
+
+        [Fact]
         public void EndsWithoutLocalList()
         {
             Process process = Run(NewFolder(), NewFolder());

@@ -40,7 +40,7 @@ namespace AutoUpdate.Tests
             return port;
         }
 
-        internal static string Serve(string folder)
+        internal static string Serve(string folder, bool bChunked = false)
         {
             string url = "http://127.0.0.1:" + FreePort() + "/";
             HttpListener listener = new HttpListener();
@@ -55,8 +55,18 @@ namespace AutoUpdate.Tests
                     if (File.Exists(file))
                     {
                         byte[] data = File.ReadAllBytes(file);
-                        context.Response.ContentLength64 = data.Length;
+                        bool bCut = !bChunked && file.EndsWith(".cut");
+                        context.Response.SendChunked = bChunked;
+                        if (!bChunked)
+                        {
+                            context.Response.ContentLength64 = data.Length + (bCut ? 1 : 0);
+                        }
                         context.Response.OutputStream.Write(data, 0, data.Length);
+                        if (bCut)
+                        {
+                            context.Response.Abort();
+                            continue;
+                        }
                     }
                     else
                     {
@@ -86,15 +96,15 @@ namespace AutoUpdate.Tests
         public void CheckListsNewAndNewerFiles()
         {
             string srv = NewFolder();
-            string[] serverFiles = { "app.exe", "1.0.1", "same.dll", "1.0.0", "new.txt", "1.0.0" };
+            string[] serverFiles = { "app.exe", "1.0.10", "same.dll", "1.0.0", "new.txt", "1.0.0", "old.dll", "1.0.9" };
             File.WriteAllText(Path.Combine(srv, "UpdateList.xml"), List("", serverFiles));
 
-            UpdateEx updateEx = Check(List(Serve(srv), "app.exe", "1.0.0", "same.dll", "1.0.0"), 0);
+            UpdateEx updateEx = Check(List(Serve(srv), "app.exe", "1.0.9", "same.dll", "1.0.0", "old.dll", "1.0.10"), 0);
             Assert.Equal(2, updateEx.m_nAvailableUpdate);
-            Assert.Equal(new[] { "app.exe", "1.0.1", null }, (string[])updateEx.m_htUpdateFile[0]);
+            Assert.Equal(new[] { "app.exe", "1.0.10", null }, (string[])updateEx.m_htUpdateFile[0]);
             Assert.Equal(new[] { "new.txt", "1.0.0", null }, (string[])updateEx.m_htUpdateFile[1]);
 
-            Check(List(Serve(srv), serverFiles), 1);
+            Check(List(Serve(srv, true), serverFiles), 1);
         }
 
         [Fact]
@@ -113,8 +123,10 @@ namespace AutoUpdate.Tests
             File.WriteAllText(Path.Combine(srv, "a.txt"), "a");
             File.WriteAllText(Path.Combine(srv, "sub", "b.txt"), "b");
             File.WriteAllText(Path.Combine(srv, "evil.txt"), "evil");
-            File.WriteAllText(Path.Combine(srv, "UpdateList.xml"), List("", "a.txt", "1", "sub\\b.txt", "1", "..\\evil.txt", "1"));
+            File.WriteAllText(Path.Combine(srv, "c.cut"), "c");
+            File.WriteAllText(Path.Combine(srv, "UpdateList.xml"), List("", "a.txt", "1", "sub\\b.txt", "1", "..\\evil.txt", "1", "c.cut", "1"));
             UpdateEx updateEx = Check(List(Serve(srv)), 0);
+            File.WriteAllText(updateEx.m_strTempPath + "a.txt", "stale and longer");
 
             Dictionary<int, string> seen = new Dictionary<int, string>();
             updateEx.RegCallBack(delegate(int nIndex, string strPercent) { seen[nIndex] = strPercent; });
@@ -124,7 +136,13 @@ namespace AutoUpdate.Tests
             Assert.Equal("a", File.ReadAllText(updateEx.m_strTempPath + "a.txt"));
             Assert.Equal("b", File.ReadAllText(updateEx.m_strTempPath + "sub\\b.txt"));
             Assert.False(File.Exists(Path.Combine(m_strRoot, "evil.txt")));
-            Assert.Equal(new Dictionary<int, string> { { 0, "100%" }, { 1, "100%" } }, seen);
+            Assert.Equal(new Dictionary<int, string> { { 0, "100%" }, { 1, "100%" }, { 3, "50%" } }, seen);
+            Assert.True(updateEx.m_bDownFailed);
+
+            updateEx = Check(List(Serve(srv, true)), 0);
+            updateEx.DownUpdateFile();
+            Assert.False(updateEx.m_bDownFailed);
+            Assert.Equal("c", File.ReadAllText(updateEx.m_strTempPath + "c.cut"));
         }
 
         [Fact]
