@@ -35,7 +35,7 @@ namespace AutoUpdate
                 Console.WriteLine(((string[])updateEx.m_htUpdateFile[nIndex])[0] + " " + strPercent);
             });
             new Thread(updateEx.DownUpdateFile).Start();
-            updateEx.m_AutuResetEvent.WaitOne();
+            updateEx.m_AutoResetEvent.WaitOne();
             if (updateEx.m_bDownFailed)
             {
                 Console.WriteLine("Could not download the update files");

@@ -30,7 +30,7 @@ namespace ZENROLOR
         public delegate void ShowProcess(int nIndex, string strPercent);
         private ShowProcess m_Process;
 
-        public AutoResetEvent m_AutuResetEvent = new AutoResetEvent(false);
+        public AutoResetEvent m_AutoResetEvent = new AutoResetEvent(false);
 
         public UpdateEx()
         {
@@ -266,7 +266,7 @@ namespace ZENROLOR
                     }
                     //-------------------------------------
                     string write_path = m_strTempPath + fileName;
-                    CreateDirtory(write_path);
+                    CreateDirectory(write_path);
                     FileStream streamWriter = new FileStream(write_path, FileMode.Create, FileAccess.Write);
                     streamWriter.Write(mybyte, 0, mybyte.Length);
 
@@ -279,7 +279,7 @@ namespace ZENROLOR
                     m_bDownFailed = true;
                 }
             }
-            m_AutuResetEvent.Set();
+            m_AutoResetEvent.Set();
         }
 
         private bool IsInsideFolder(string path, string folder)
@@ -305,7 +305,7 @@ namespace ZENROLOR
         /// 创建文件夹
         /// </summary>
         /// <param name="path">路径</param>
-        private void CreateDirtory(string path)
+        private void CreateDirectory(string path)
         {
             if (!File.Exists(path))
             {

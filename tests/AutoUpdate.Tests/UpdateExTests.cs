@@ -132,7 +132,7 @@ namespace AutoUpdate.Tests
             updateEx.RegCallBack(delegate(int nIndex, string strPercent) { seen[nIndex] = strPercent; });
             new Thread(updateEx.DownUpdateFile).Start();
 
-            Assert.True(updateEx.m_AutuResetEvent.WaitOne(30000));
+            Assert.True(updateEx.m_AutoResetEvent.WaitOne(30000));
             Assert.Equal("a", File.ReadAllText(updateEx.m_strTempPath + "a.txt"));
             Assert.Equal("b", File.ReadAllText(updateEx.m_strTempPath + "sub\\b.txt"));
             Assert.False(File.Exists(Path.Combine(m_strRoot, "evil.txt")));
